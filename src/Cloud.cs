@@ -11,7 +11,7 @@ public class OAuth{public string id="",url="",proof="";public int expiresIn;}
 public class OAuthResult{public string status="";public Session session;}
 public class SyncResult{public Document state;public int revision;public System.Collections.Generic.List<object> conflicts=new System.Collections.Generic.List<object>();}
 public class Cloud{
- public const string ServiceOrigin="https://203.0.113.10";
+ public static readonly string ServiceOrigin=Environment.GetEnvironmentVariable("TORLENOR_SERVICE_ORIGIN")??"https://203.0.113.10";
  public Session session;public string status="本机模式 · 登录后同步";private readonly string folder;
  /// <summary>
  /// Replaces URLs and IPv4 addresses, with or without a port, so server addresses never appear in

@@ -266,7 +266,7 @@ namespace Torlenor {
                 var oauth=Button("华为帐号 · 手机授权",()=>{if(!busy&&consented())PhoneLogin(dialog,accept);});oauth.FontSize=16;oauth.Height=50;oauth.Background=Green;oauth.Foreground=Brushes.White;panel.Children.Add(oauth);
                 panel.Children.Add(Text("使用已登录华为帐号的手机确认，让电脑直接进入同一账号。需要鸿蒙手机端 0.9.3 或更新版本。",12));
                 var login=Button("登录",()=>{});
-                login.Click+=async(s,e)=>{if(busy||!consented())return;busy=true;status.Text="正在登录…";try{var session=await cloud.Login("https://203.0.113.10",name.Text,password.Password,invite.Text,registration);await accept(session);}catch(Exception ex){status.Text=Cloud.Message(ex.Message);}finally{busy=false;}};credentials.Children.Add(login);
+                login.Click+=async(s,e)=>{if(busy||!consented())return;busy=true;status.Text="正在登录…";try{var session=await cloud.Login(Cloud.ServiceOrigin,name.Text,password.Password,invite.Text,registration);await accept(session);}catch(Exception ex){status.Text=Cloud.Message(ex.Message);}finally{busy=false;}};credentials.Children.Add(login);
                 // toggle is declared first so its own handler can change its label.
                 Button toggle=null;toggle=Button("使用邀请码注册",()=>{if(busy)return;registration=!registration;invitationPanel.Visibility=registration?Visibility.Visible:Visibility.Collapsed;login.Content=registration?"注册并登录":"登录";toggle.Content=registration?"已有账号，去登录":"使用邀请码注册";});credentials.Children.Add(toggle);
                 panel.Children.Add(new Expander{Header="使用账号密码",Content=credentials,Margin=new Thickness(0,16,0,16)});
@@ -692,7 +692,7 @@ namespace Torlenor {
             // flight; claiming once a session is being accepted.
             DeviceLoginStart request=null;bool closed=false,busy=false,claiming=false;DateTime deadline=DateTime.MinValue,lastPoll=DateTime.MinValue;
             // Cancelling is best effort. Errors are swallowed and a null request is ignored.
-            Func<DeviceLoginStart,Task> cancel=async old=>{if(old!=null)try{await cloud.Send<object>("https://203.0.113.10","/v1/auth/device/cancel",new{id=old.id,proof=old.proof},"");}catch{}};
+            Func<DeviceLoginStart,Task> cancel=async old=>{if(old!=null)try{await cloud.Send<object>(Cloud.ServiceOrigin,"/v1/auth/device/cancel",new{id=old.id,proof=old.proof},"");}catch{}};
             Button refresh=null;
             Func<Task> begin=async()=>{
                 if(busy||claiming)return;
@@ -701,7 +701,7 @@ namespace Torlenor {
                 var previous=request;request=null;await cancel(previous);
                 try{
                     status.Text="正在连接同步服务…";
-                    var started=await cloud.Send<DeviceLoginStart>("https://203.0.113.10","/v1/auth/device/start",new{device=device.Text.Trim()},"");
+                    var started=await cloud.Send<DeviceLoginStart>(Cloud.ServiceOrigin,"/v1/auth/device/start",new{device=device.Text.Trim()},"");
                     // If the dialog closed while the request was in flight, the newly issued code
                     // is cancelled instead of shown.
                     if(closed){await cancel(started);return;}
@@ -739,12 +739,12 @@ namespace Torlenor {
                 // detected when the result arrives.
                 lastPoll=DateTime.UtcNow;busy=true;var pending=request;
                 try{
-                    var result=await cloud.Send<OAuthResult>("https://203.0.113.10","/v1/auth/device/poll",new{id=pending.id,proof=pending.proof},"");
+                    var result=await cloud.Send<OAuthResult>(Cloud.ServiceOrigin,"/v1/auth/device/poll",new{id=pending.id,proof=pending.proof},"");
                     if(result.status=="ready"&&result.session!=null){
-                        result.session.server="https://203.0.113.10";
+                        result.session.server=Cloud.ServiceOrigin;
                         // A session that arrives after the dialog closed, or for a code replaced
                         // by a refresh, is logged out on the server so it is not left active.
-                        if(closed||request!=pending){await cloud.Send<object>("https://203.0.113.10","/v1/auth/logout",new{},result.session.token);return;}
+                        if(closed||request!=pending){await cloud.Send<object>(Cloud.ServiceOrigin,"/v1/auth/logout",new{},result.session.token);return;}
                         // claiming blocks further ticks and refreshes. request is cleared so the
                         // Closed handler does not cancel a code that has already been used.
                         claiming=true;request=null;timer.Stop();Exception failure=null;
@@ -753,7 +753,7 @@ namespace Torlenor {
                         try{var session=result.session;dialog.Close();await accept(session);}catch(Exception ex){failure=ex;}
                         // If accept fails, the new session is logged out and the user is told the
                         // login did not complete.
-                        if(failure!=null){await cloud.Send<object>("https://203.0.113.10","/v1/auth/logout",new{},result.session.token);MessageBox.Show(Cloud.Message(failure.Message),"登录未完成");}
+                        if(failure!=null){await cloud.Send<object>(Cloud.ServiceOrigin,"/v1/auth/logout",new{},result.session.token);MessageBox.Show(Cloud.Message(failure.Message),"登录未完成");}
                     }
                     else if(result.status!="pending"){request=null;code.Text=result.status=="expired"?"登录码已过期":"请求已结束";status.Text=result.status=="denied"?"手机已拒绝或电脑已取消，可重新获取登录码。":"请重新获取登录码后再试。";}
                 }catch(Exception ex){status.Text=Cloud.Message(ex.Message);}

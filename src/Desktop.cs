@@ -108,7 +108,7 @@ namespace Torlenor {
             Find<Button>("ExitButton").Click+=(s,e)=>{exiting=true;window.Close();};Find<TextBox>("SearchBox").TextChanged+=(s,e)=>Render();
             // The export writes only the document state, not the delivered ring times or the sync
             // basis.
-            Find<Button>("ExportButton").Click+=(s,e)=>{var d=new Microsoft.Win32.SaveFileDialog{FileName="小催清单备份.json",Filter="JSON|*.json"};if(d.ShowDialog()==true)File.WriteAllText(d.FileName,Store.Json.Serialize(store.data.state));};
+            Find<Button>("ExportButton").Click+=(s,e)=>{var d=new Microsoft.Win32.SaveFileDialog{FileName="小催清单备份.json",Filter="JSON|*.json"};if(d.ShowDialog()==true)try{File.WriteAllText(d.FileName,Store.Json.Serialize(store.data.state));}catch(Exception ex){MessageBox.Show(ex.Message,"导出失败");}};
             tray=new Forms.NotifyIcon{Icon=System.Drawing.Icon.ExtractAssociatedIcon(Assembly.GetExecutingAssembly().Location),Text="小催清单",Visible=true};
             tray.DoubleClick+=(s,e)=>{window.Show();window.Activate();};
             tray.ContextMenuStrip=new Forms.ContextMenuStrip();tray.ContextMenuStrip.Items.Add("打开小催清单",null,(s,e)=>{window.Show();window.Activate();});

@@ -3,7 +3,7 @@ using System.Linq;
 using Xunit;
 namespace Torlenor.Tests{
 public class EngineTests{
- const long Minute=60000,Day=86400000;
+ const long Minute=60000;
  [Fact]public void CreatesOccurrencesForEachRepeat(){var s=Fixture.NewStore();long limit=Engine.Days(Engine.Now(),90);
   var once=Fixture.Save(s,Fixture.Task("体检"));Assert.Equal(new[]{once.id+":"+once.firstDue},Fixture.Of(s,once).Select(o=>o.id));
   var daily=Fixture.Save(s,Fixture.Task("吃药","daily"));var days=Fixture.Of(s,daily);Assert.Equal(90,days.Count);Assert.True(days.All(o=>o.due<=limit));Assert.Equal(Engine.Days(daily.firstDue,1),days[1].due);

@@ -84,7 +84,7 @@ namespace Torlenor
         public static long Allowed(long n, Rule r)
         {
             var d = Date(n);
-            var m = d.Hour * 60 + Date(n).Minute;
+            var m = d.Hour * 60 + d.Minute;
             // When windowStart is greater than windowEnd, the window wraps past midnight. For
             // example, 1320..360 covers 22:00 to 06:00.
             var inside = r.windowStart < r.windowEnd ? m >= r.windowStart && m < r.windowEnd : m >= r.windowStart || m < r.windowEnd;
@@ -200,7 +200,7 @@ namespace Torlenor
             {
                 if (action == "done") Quantity.Complete(d, o, r, now);
                 o.status = action == "done" ? "done" : "skipped";
-                if (action == "done" && r.repeat == "after") { var next = Days(now, r.everyDays); Add(d, r, next, AfterId(r, o)); }
+                if (action == "done" && r.repeat == "after") Add(d, r, Days(now, r.everyDays), AfterId(r, o));
             }
             else if (action == "snooze") { o.next = Allowed(now + (minutes == 0 ? r.intervalMinutes : minutes) * 60000L, r); o.paused = false; o.revision += 1; }
             else if (action == "pause") { o.paused = !o.paused; if (!o.paused) o.next = Allowed(now + 5000, r); o.revision += 1; }
@@ -234,7 +234,7 @@ namespace Torlenor
         {
             // At most seven holidays, matching the number of HolidayIds, since each id may appear
             // only once.
-            if (c == null || c.year < 2020 || c.year > 2100 || string.IsNullOrWhiteSpace(c.source) || c.holidays == null || c.holidays.Count < 1 || c.holidays.Count > 7) throw new Exception("假期文件需要 year、source 和 holidays");
+            if (c == null || c.year < 2020 || c.year > 2100 || string.IsNullOrWhiteSpace(c.source) || c.holidays == null || c.holidays.Count < 1 || c.holidays.Count > HolidayIds.Length) throw new Exception("假期文件需要 year、source 和 holidays");
             var seen = new HashSet<string>();
             foreach (var h in c.holidays)
             {

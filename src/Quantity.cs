@@ -38,7 +38,7 @@ public static class Quantity{
  /// An odd sequence means the deduction stands and an even one means it was undone. An occurrence
  /// already at an odd sequence is not deducted again.
  /// </summary>
- public static void Complete(Document d,Occurrence o,Rule r,long now){if(!r.quantityEnabled||string.IsNullOrEmpty(r.quantityId))return;History lastH=Last(d,o.id);if(lastH!=null&&lastH.quantitySequence%2==1)return;Event(d,r,"complete",-r.quantityPerDone,now,o.id,lastH==null?1:lastH.quantitySequence+1);}
+ public static void Complete(Document d,Occurrence o,Rule r,long now){if(!r.quantityEnabled||string.IsNullOrEmpty(r.quantityId))return;History last=Last(d,o.id);if(last!=null&&last.quantitySequence%2==1)return;Event(d,r,"complete",-r.quantityPerDone,now,o.id,last==null?1:last.quantitySequence+1);}
  /// <summary>
  /// Adjust stores the difference to the entered count: balance 7.5, actual 5 gives -2.5.
  /// </summary>

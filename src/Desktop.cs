@@ -145,7 +145,7 @@ namespace Torlenor {
             var dialog=Dialog("推迟本次提醒",panel,420,520);
             // Values under 60 are shown in minutes, others in whole hours: 1440 shows as "24 小时".
             // Every preset of 60 or more divides evenly.
-            foreach(int choice in new[]{15,30,60,120,240,1440}){int minutes=choice;panel.Children.Add(Button(minutes<60?minutes+" 分钟":(minutes/60)+" 小时",()=>{dialog.Close();CommitAction(id,"snooze",minutes);}));}
+            foreach(int minutes in new[]{15,30,60,120,240,1440}){panel.Children.Add(Button(minutes<60?minutes+" 分钟":(minutes/60)+" 小时",()=>{dialog.Close();CommitAction(id,"snooze",minutes);}));}
             var input=Input(panel,"自定义分钟数（1—10080，最多 7 天）","90");var error=Text("",12);panel.Children.Add(error);
             // The upper bound of 10080 minutes is 7 × 1440, seven days.
             panel.Children.Add(Button("确认推迟",()=>{int n;if(!int.TryParse(input.Text,out n)||n<1||n>10080){error.Text="请输入 1—10080 的整数分钟数";return;}dialog.Close();CommitAction(id,"snooze",n);}));
@@ -232,13 +232,13 @@ namespace Torlenor {
             var d=new Microsoft.Win32.OpenFileDialog{Filter="JSON 任务备份或假期日历|*.json"};if(d.ShowDialog()!=true)return;
             try { var text=File.ReadAllText(d.FileName); var all=Store.Json.Deserialize<Dictionary<string,object>>(text); if(MessageBox.Show(cloud.session==null?"将文件内容导入本机？已有同 ID 记录保留。":"将文件内容导入当前账号并上传同步？已有同 ID 任务保留。","导入",MessageBoxButton.YesNo)!=MessageBoxResult.Yes)return;
                 // A calendar import replaces any calendar of the same year.
-                if(all.ContainsKey("holidays")){var remote=Store.Json.Deserialize<Calendar>(text);Engine.ValidateCalendar(remote);store.Change(doc=>{doc.calendars.RemoveAll(c=>c.year==remote.year);doc.calendars.Add(remote);});}
+                if(all.ContainsKey("holidays")){var imported=Store.Json.Deserialize<Calendar>(text);Engine.ValidateCalendar(imported);store.Change(doc=>{doc.calendars.RemoveAll(c=>c.year==imported.year);doc.calendars.Add(imported);});}
                 else{if(!all.ContainsKey("version")||Convert.ToInt32(all["version"])!=3||!all.ContainsKey("rules"))throw new Exception("请选择 0.9.0 导出的任务备份或年度假期日历；旧版文件保留在原目录");
                     // Backup imports only add records whose id, or for calendars whose year, is
                     // not present yet. Existing entries win.
-                    var remote=Store.Json.Deserialize<Document>(text);Engine.ValidateDocument(remote);store.Change(doc=>{foreach(var r in remote.rules)if(!doc.rules.Any(x=>x.id==r.id))doc.rules.Add(r);
-                        foreach(var o in remote.instances)if(!doc.instances.Any(x=>x.id==o.id))doc.instances.Add(o);foreach(var h in remote.history)if(!doc.history.Any(x=>x.id==h.id))doc.history.Add(h);
-                        foreach(var c in remote.calendars)if(!doc.calendars.Any(x=>x.year==c.year))doc.calendars.Add(c);});}
+                    var imported=Store.Json.Deserialize<Document>(text);Engine.ValidateDocument(imported);store.Change(doc=>{foreach(var r in imported.rules)if(!doc.rules.Any(x=>x.id==r.id))doc.rules.Add(r);
+                        foreach(var o in imported.instances)if(!doc.instances.Any(x=>x.id==o.id))doc.instances.Add(o);foreach(var h in imported.history)if(!doc.history.Any(x=>x.id==h.id))doc.history.Add(h);
+                        foreach(var c in imported.calendars)if(!doc.calendars.Any(x=>x.year==c.year))doc.calendars.Add(c);});}
                 Render();Sync();
             } catch(Exception e){MessageBox.Show(e.Message,"导入失败");}
         }
@@ -286,7 +286,7 @@ namespace Torlenor {
             if(cloud.session!=null)panel.Children.Add(Button("隐私声明",Privacy));
             // For rendering, the scroll viewer is detached from the dialog and drawn at 520×750.
             // The dialog is never shown.
-            if(renderPath!=null){var renderHost=(FrameworkElement)dialog.Content;dialog.Content=null;renderHost.Resources=window.Resources;((ScrollViewer)renderHost).Background=Brushes.White;
+            if(renderPath!=null){var renderHost=(ScrollViewer)dialog.Content;dialog.Content=null;renderHost.Resources=window.Resources;renderHost.Background=Brushes.White;
                 TextElement.SetFontFamily(renderHost,window.FontFamily);TextElement.SetFontSize(renderHost,14.0);renderHost.Measure(new Size(520,750));renderHost.Arrange(new Rect(0,0,520,750));renderHost.UpdateLayout();
                 var bitmap=new RenderTargetBitmap(520,750,96,96,PixelFormats.Pbgra32);bitmap.Render(renderHost);var encoder=new PngBitmapEncoder();encoder.Frames.Add(BitmapFrame.Create(bitmap));
                 using(var output=File.Create(renderPath))encoder.Save(output);return;}
@@ -320,7 +320,7 @@ namespace Torlenor {
         /// An unknown repeat key is shown as its raw text.
         /// </summary>
         private string Repeat(Rule r) { int i=Array.IndexOf(RepeatKeys,r.repeat);return i>=0?RepeatNames[i]:r.repeat; }
-        private string FirstReminder(Occurrence o) { Rule rule=store.data.state.rules.First(x=>x.id==o.ruleId);DateTime d=Engine.Date(Engine.Allowed(o.due,rule));return d.ToString("yyyy-MM-dd HH:mm"); }
+        private string FirstReminder(Occurrence o) { Rule rule=store.data.state.rules.First(x=>x.id==o.ruleId);return Engine.Date(Engine.Allowed(o.due,rule)).ToString("yyyy-MM-dd HH:mm"); }
         /// <summary>
         /// -1 marks an occurrence that has never rung.
         /// </summary>
@@ -480,7 +480,7 @@ namespace Torlenor {
             var grid=new Grid();grid.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(48)});for(int d=0;d<7;d++)grid.ColumnDefinitions.Add(new ColumnDefinition());
             // Rows grow to fit their chips but are never shorter than 64.
             for(int h=0;h<24;h++)grid.RowDefinitions.Add(new RowDefinition{Height=new GridLength(64,GridUnitType.Auto),MinHeight=64});
-            for(int h=0;h<24;h++) { var tt=Label(h.ToString("00")+":00",10,Muted);tt.Margin=new Thickness(0,4,0,0);Place(grid,tt,h,0);
+            for(int h=0;h<24;h++) { var label=Label(h.ToString("00")+":00",10,Muted);label.Margin=new Thickness(0,4,0,0);Place(grid,label,h,0);
                 for(int d=0;d<7;d++) { DateTime slot=first.AddDays(d).AddHours(h);var cell=rows.Where(o=>Engine.Date(o.due).Date==slot.Date && Engine.Date(o.due).Hour==slot.Hour).ToList();
                     var stack=new StackPanel();foreach(var item in cell)stack.Children.Add(Chip(item));
                     var b=new Border{Child=stack,Padding=new Thickness(3),BorderBrush=Line,BorderThickness=new Thickness(0,0,1,1),Background=slot.Date==DateTime.Today?Paint("#FAFCF8"):Brushes.White};
@@ -624,7 +624,7 @@ namespace Torlenor {
             Action change=()=>{daysPanel.Visibility=repeat.SelectedIndex==2?Visibility.Visible:Visibility.Collapsed;everyPanel.Visibility=repeat.SelectedIndex==3||repeat.SelectedIndex==4?Visibility.Visible:Visibility.Collapsed;holidaysPanel.Visibility=repeat.SelectedIndex==5?Visibility.Visible:Visibility.Collapsed;};
             repeat.SelectionChanged+=(s,e)=>change();change();
             var interval=Input(panel,"未完成时，每隔多少分钟再提醒（5—1440）",r.intervalMinutes.ToString());
-            var start2=Input(panel,"每天允许提醒的开始时刻（HH:mm）",Clock(r.windowStart));var end=Input(panel,"每天允许提醒的结束时刻（HH:mm，可填24:00）",Clock(r.windowEnd));
+            var windowStart=Input(panel,"每天允许提醒的开始时刻（HH:mm）",Clock(r.windowStart));var end=Input(panel,"每天允许提醒的结束时刻（HH:mm，可填24:00）",Clock(r.windowEnd));
             var sound=new CheckBox{Content="播放铃声",IsChecked=r.sound};panel.Children.Add(sound);
             var tone=new ComboBox{ItemsSource=Engine.ToneNames,SelectedIndex=Array.IndexOf(Engine.Tones,r.ringtone)};panel.Children.Add(tone);
             var seconds=Input(panel,"响铃时长（5—60 秒）",r.ringSeconds.ToString());
@@ -643,7 +643,7 @@ namespace Torlenor {
             panel.Children.Add(ActionButton("保存任务",()=>{
                 try {
                     if(date.SelectedDate==null)throw new Exception("请选择日期");int minute=ParseClock(time.Text,false);r.firstDue=Engine.Stamp(date.SelectedDate.Value.Date.AddMinutes(minute));r.timeMinutes=minute;r.title=title.Text.Trim();r.note=note.Text;r.repeat=RepeatKeys[repeat.SelectedIndex];
-                    r.intervalMinutes=int.Parse(interval.Text);r.everyDays=int.Parse(every.Text);r.windowStart=ParseClock(start2.Text,false);r.windowEnd=ParseClock(end.Text,true);
+                    r.intervalMinutes=int.Parse(interval.Text);r.everyDays=int.Parse(every.Text);r.windowStart=ParseClock(windowStart.Text,false);r.windowEnd=ParseClock(end.Text,true);
                     // Rules other than weekly get Monday when no weekday is ticked. A weekly rule
                     // keeps an empty list.
                     r.ringSeconds=int.Parse(seconds.Text);r.ringtone=Engine.Tones[tone.SelectedIndex];r.sound=sound.IsChecked==true;r.weekdays=checks.Select((c,i)=>new{c,i}).Where(x=>x.c.IsChecked==true).Select(x=>x.i+1).ToList();if(r.weekdays.Count==0&&r.repeat!="weekly")r.weekdays.Add(1);r.holidayIds=holidayChecks.Where(c=>c.IsChecked==true).Select(c=>(string)c.Tag).ToList();
@@ -750,7 +750,7 @@ namespace Torlenor {
                         claiming=true;request=null;timer.Stop();Exception failure=null;
                         // This dialog closes before accept runs. accept then closes the account
                         // dialog and switches to the account store.
-                        try{var session=result.session;dialog.Close();await accept(session);}catch(Exception ex){failure=ex;}
+                        try{dialog.Close();await accept(result.session);}catch(Exception ex){failure=ex;}
                         // If accept fails, the new session is logged out and the user is told the
                         // login did not complete.
                         if(failure!=null){await cloud.Send<object>(Cloud.ServiceOrigin,"/v1/auth/logout",new{},result.session.token);MessageBox.Show(Cloud.Message(failure.Message),"登录未完成");}

@@ -38,7 +38,7 @@ public class SyncServer{
    case "/v1/auth/logout":sessions.Remove(Live(auth).token);return new{};
    case "/v3/sync":return Sync(Live(auth),Store.Json.Deserialize<SyncRequest>(body));
    case "/v1/auth/device/start":{string code;do code=random.Next(0,100000000).ToString("00000000");while(devices.Values.Any(x=>x.code==code&&x.status=="pending"));
-    var d=new Device{id=Engine.Id(),proof=Engine.Id()+Engine.Id(),code=code,expires=DateTime.UtcNow.AddSeconds(300)};devices[d.id]=d;return new DeviceLoginStart{id=d.id,proof=d.proof,code=code,expiresIn=300,interval=3};}
+    var start=new DeviceLoginStart{id=Engine.Id(),proof=Engine.Id()+Engine.Id(),code=code};devices[start.id]=new Device{id=start.id,proof=start.proof,code=code,expires=DateTime.UtcNow.AddSeconds(start.expiresIn)};return start;}
    case "/v1/auth/device/poll":{var d=Request(f("id"),f("proof"));var result=new OAuthResult{status=d.status,session=d.session};if(d.status=="ready"){d.status="expired";d.session=null;}return result;}
    case "/v1/auth/device/cancel":Request(f("id"),f("proof")).status="denied";return new{};
    case "/v1/auth/device/approve":{var s=Live(auth);var d=devices.Values.FirstOrDefault(x=>x.code==f("code")&&Expire(x).status=="pending");if(d==null)throw new Refusal(404,"登录码无效或已过期");
